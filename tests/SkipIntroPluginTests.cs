@@ -204,7 +204,9 @@ namespace Jalrovo.ValheimSkipIntro.Tests
 
             Assert.Null(SkipIntroPlugin.Instance);
             Assert.Equal(Unpatched, RunGame());
-            Assert.Contains("other.mod", Harmony.GetPatchInfo(AccessTools.Method(typeof(SceneLoader), "LoadSceneAsync")).Owners);
+            Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(SceneLoader), "LoadSceneAsync"));
+            Assert.DoesNotContain(SkipIntroPlugin.PluginId, patches.Owners);
+            Assert.Contains("other.mod", patches.Owners);
         }
     }
 }
