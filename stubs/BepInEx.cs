@@ -17,20 +17,18 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string processName) => ProcessName = processName;
-
-        public string ProcessName { get; }
+        public BepInProcess(string processName)
+        {
+        }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -35,7 +35,6 @@ namespace UnityEngine
     public enum RuntimePlatform
     {
         WindowsPlayer,
-        OSXPlayer,
         LinuxPlayer
     }
 
@@ -44,7 +43,6 @@ namespace UnityEngine
         /// <summary>True when the process was started with -batchmode.</summary>
         public static bool isBatchMode => Environment.GetCommandLineArgs().Contains("-batchmode");
 
-        public static RuntimePlatform platform =>
-            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
     }
 }

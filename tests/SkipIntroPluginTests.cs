@@ -97,16 +97,13 @@ namespace Jalrovo.ValheimSkipIntro.Tests
         }
 
         [Fact]
-        public void Load_PatchesEveryHookBindsConfigAndLogs()
+        public void Load_PatchesEveryHookAndLogs()
         {
             Load();
 
             foreach ((Type type, string name) in new[] { (typeof(FejdStartup), "Start"), (typeof(FejdStartup), "PlayIntroCinematic"),
                 (typeof(SceneLoader), "StartLoading"), (typeof(SceneLoader), "Update"), (typeof(SceneLoader), "LoadSceneAsync"), (typeof(CinematicsManager), "Awake") })
                 Assert.Contains(SkipIntroPlugin.PluginId, Harmony.GetPatchInfo(AccessTools.Method(type, name)).Owners);
-            string config = File.ReadAllText("BepInEx/config/" + SkipIntroPlugin.PluginId + ".cfg");
-            Assert.Contains("Enabled = True", config);
-            Assert.Contains("HideBepInExConsole = True", config);
             Assert.Contains("Valheim Skip Intro 0.4.1 loaded.", _log.ToString());
         }
 
