@@ -66,7 +66,7 @@ namespace Jalrovo.ValheimSkipIntro
 
                 DisableStartupIntroIfReady();
                 HideBepInExConsoleIfRequested();
-                Logger.LogInfo("Valheim Skip Intro 0.4.1 loaded.");
+                Logger.LogInfo("Valheim Skip Intro " + PluginVersion + " loaded.");
             }
             catch (Exception e)
             {
